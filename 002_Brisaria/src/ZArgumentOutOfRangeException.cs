@@ -1,0 +1,38 @@
+using System;
+using Brisaria.ComponentModel;
+
+namespace Brisaria;
+
+/// <summary>
+///   The exception that is thrown when the value of an argument is outside the allowable range of values as defined
+///   by the invoked method.
+/// </summary>
+[Serializable]
+sealed class ZArgumentOutOfRangeException : ArgumentOutOfRangeException, IBrisariaException
+{
+  internal ZArgumentOutOfRangeException(string message, string? callStack, Exception? innerException)
+    : base(message, innerException) =>
+    _callStack = callStack;
+
+  /// <summary>
+  ///   Gets string representation of the immediate frames on the call stack.
+  /// </summary>
+  /// <value>
+  ///   A string that presents the stack trace.
+  /// </value>
+  /// <inheritdoc/>
+#if NETFX
+  public override string? StackTrace => _callStack + base.StackTrace;
+#else
+  public new string? StackTrace => _callStack + base.StackTrace;
+#endif
+
+  /// <inheritdoc/>
+  public int Code => Codes.ArgumentOutOfRange;
+
+  #region Data Members
+
+  private readonly string? _callStack;
+
+  #endregion
+}

@@ -1,0 +1,38 @@
+using System;
+using System.ComponentModel;
+using Brisaria.ComponentModel;
+
+namespace Brisaria;
+
+/// <summary>
+///   The exception that is thrown when an invalid value is used for an enumeration.
+/// </summary>
+[Serializable]
+sealed class ZInvalidEnumArgumentException : InvalidEnumArgumentException, IBrisariaException
+{
+  internal ZInvalidEnumArgumentException(string message, string? callStack, Exception? innerException)
+    : base(message, innerException) =>
+    _callStack = callStack;
+
+  /// <summary>
+  ///   Gets string representation of the immediate frames on the call stack.
+  /// </summary>
+  /// <value>
+  ///   A string that presents the stack trace.
+  /// </value>
+  /// <inheritdoc/>
+#if NETFX
+  public override string? StackTrace => _callStack + base.StackTrace;
+#else
+  public new string? StackTrace => _callStack + base.StackTrace;
+#endif
+
+  /// <inheritdoc/>
+  public int Code => Codes.InvalidEnumArgument;
+
+  #region Data Members
+
+  private readonly string? _callStack;
+
+  #endregion
+}

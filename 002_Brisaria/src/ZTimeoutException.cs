@@ -1,0 +1,25 @@
+using System;
+
+namespace Brisaria
+{
+    internal sealed class ZTimeoutException : System.TimeoutException, IBrisariaException
+    {
+        private readonly string _callStack;
+
+        internal ZTimeoutException(string message, string callStack, Exception innerException)
+            : base(message, innerException)
+        {
+            this._callStack = callStack;
+        }
+
+        /// <summary>
+        /// The native call stack is prepended ahead of the managed trace.
+        /// </summary>
+        public override string StackTrace => _callStack + base.StackTrace;
+
+        /// <summary>
+        /// Fixed code so callers can map this exception back to the native result.
+        /// </summary>
+        public int Code => ZResult.ErrorTimeout;
+    }
+}
