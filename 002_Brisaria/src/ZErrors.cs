@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Brisaria.ComponentModel;
 using Brisaria.Interop;
-using Brisaria.Types;
 
 namespace Brisaria;
 
@@ -108,7 +107,7 @@ public static class ZErrors
       // below returns that error.
       ZErrorSuppressedEventArgs e = new(ZError.Get(code, new(hError, false))!);
       ((EventHandler<ZErrorSuppressedEventArgs>)parameter.Delegate)(null, e);
-      return ZResult.Success;
+      return ZResult.Ok;
     }
     catch (Exception e)
     {

@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Brisaria.SmartCards;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Brisaria.Tests;
+
+/// <summary>
+/// A reader folder of the card library's stand-in in a temporary folder, with the reader manager
+/// initialized over it: each subfolder is a reader, its file card a card and its file finger a
+/// finger on the card's sensor.
+/// </summary>
+sealed class Readers : IDisposable
+{
+  public readonly string Dir = Path.Combine(Path.GetTempPath(), "readers-" + Guid.NewGuid().ToString("N"));
+
+  public Readers(params string[] names)
+  {
+    Directory.CreateDirectory(Dir);
+    foreach (string name in names)
+      Directory.CreateDirectory(Path.Combine(Dir, name));
+  }
+
+  /// <summary>
+  /// Initializes the reader manager over the folder; what is in it by then is there at once.
+  /// </summary>
+  public Readers Start()
+  {
+    Environment.SetEnvironmentVariable("ZCARDCLIENT_DIR", Dir);
+    ZCardReaderManager.Initialize();
+    return this;
+  }
+
+  public void Write(string reader, string file, string text) => File.WriteAllText(Path.Combine(Dir, reader, file), text);
+
+  public void Delete(string reader, string file) => File.Delete(Path.Combine(Dir, reader, file));
+
+  public ZCardReader Reader(string name) => ZCardReaderManager.GetReaders().Single(r => r.Name == name);
+
+  /// <summary>
+  /// A card described by the card file's lines, in reader "r" from the start, taken connected.
+  /// </summary>
+  public static T Card<T>(out Readers readers, params string[] lines) where T : ZCard
+  {
+    readers = new Readers("r");
+    readers.Write("r", "card", string.Join("\n", lines));
+    ZCardReader reader = readers.Start().Reader("r");
+    reader.Enable();
+    return (T)reader.GetCard();
+  }
+
+  public static void WaitFor(Func<bool> condition)
+  {
+    for (int i = 0; i < 100 && !condition(); i++)
+      Thread.Sleep(50);
+    Assert.True(condition());
+  }
+
+  public void Dispose()
+  {
+    ZCardReaderManager.Terminate();
+    Directory.Delete(Dir, true);
+  }
+}
