@@ -42,16 +42,17 @@ sealed class Readers : IDisposable
   public ZCardReader Reader(string name) => ZCardReaderManager.GetReaders().Single(r => r.Name == name);
 
   /// <summary>
-  /// A card described by the card file's lines, in reader "r" from the start, taken connected.
+  /// Reader "r", enabled, with a card described by the card file's lines in it from the start.
   /// </summary>
-  public static T Card<T>(out Readers readers, params string[] lines) where T : ZCard
+  public static Readers WithCard(params string[] lines)
   {
-    readers = new Readers("r");
+    var readers = new Readers("r");
     readers.Write("r", "card", string.Join("\n", lines));
-    ZCardReader reader = readers.Start().Reader("r");
-    reader.Enable();
-    return (T)reader.GetCard();
+    readers.Start().Reader("r").Enable();
+    return readers;
   }
+
+  public T Card<T>() where T : ZCard => (T)Reader("r").GetCard();
 
   public static void WaitFor(Func<bool> condition)
   {
