@@ -14,6 +14,7 @@
 enum { PutFinger = 2, HoldFinger = 3, LiftFinger = 4, BadSensorCoverage = 5, LiftFingerTooFast = 6,
        FingerSampleRegistered = 1 };
 enum { Match = 0, NoMatch = 1, Timeout = 2, Canceled = 3 };
+enum { EnrollTimeout = 1, EnrollCanceled = 2 };
 enum { Waited = 0, WaitTimeout = 1, WaitCanceled = 2 };
 
 static int bcard(zcard *card)
@@ -252,7 +253,7 @@ EXPORT int ZDravaVex(zcard *card, int finger, int position, int do_continue, int
     obj_release(s);
     if (r < 0)
         return r;
-    *result = r == WaitTimeout ? Timeout : r == WaitCanceled ? Canceled : 0;
+    *result = r == WaitTimeout ? EnrollTimeout : r == WaitCanceled ? EnrollCanceled : 0;
     if (r == Waited) {
         st->enrolled[finger] = 1;
         st->position[finger] = position;
