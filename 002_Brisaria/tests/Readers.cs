@@ -35,7 +35,18 @@ sealed class Readers : IDisposable
     return this;
   }
 
-  public void Write(string reader, string file, string text) => File.WriteAllText(Path.Combine(Dir, reader, file), text);
+  /// <summary>
+  /// Writes the file whole at once, so that the stand-in's scan never reads it half written.
+  /// </summary>
+  public void Write(string reader, string file, string text)
+  {
+    string path = Path.Combine(Dir, reader, file), temporary = path + ".new";
+    File.WriteAllText(temporary, text);
+    if (File.Exists(path))
+      File.Replace(temporary, path, null);
+    else
+      File.Move(temporary, path);
+  }
 
   public void Delete(string reader, string file) => File.Delete(Path.Combine(Dir, reader, file));
 

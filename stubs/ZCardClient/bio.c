@@ -171,7 +171,7 @@ static int call_enroll_state(zcallback *cb, void *arg)
 static int raise_state(zsession *s, int state)
 {
     void *arg[] = {s->card, s, &state};
-    return raise_callbacks(&s->card->enroll_state, call_enroll_state, arg);
+    return raise_callbacks(&s->card->enroll_state, call_enroll_state, arg, 1);
 }
 
 EXPORT int ZBrisariaCardAddEnrollState(zcard *card, zobj *cb)

@@ -198,7 +198,7 @@ static int call_property_changed(zcallback *cb, void *arg)
 int raise_property_changed(zobj *obj, const char *name)
 {
     void *arg[] = {obj, (void *)name};
-    return raise_callbacks(&obj->property_changed, call_property_changed, arg);
+    return raise_callbacks(&obj->property_changed, call_property_changed, arg, 1);
 }
 
 /* ---- Types: static, so their references cost nothing ---- */
@@ -338,12 +338,13 @@ void snapshot_release(zobj **items, int count)
     free(items);
 }
 
-/* A handler's negative code stops the raise and is handed back to the native call that raised it. */
-int raise_callbacks(zlist *list, int (*call)(zcallback *cb, void *arg), void *arg)
+/* A handler's negative code stops the raise and is handed back to the native call that raised it;
+   events that no call raised (the reader scan's) reach every handler. */
+int raise_callbacks(zlist *list, int (*call)(zcallback *cb, void *arg), void *arg, int stop_on_error)
 {
     int count, result = Ok;
     zobj **items = list_snapshot(list, &count);
-    for (int i = 0; i < count && result >= 0; i++)
+    for (int i = 0; i < count && (result >= 0 || !stop_on_error); i++)
         result = call((zcallback *)items[i], arg);
     snapshot_release(items, count);
     return result < 0 ? result : Ok;
@@ -476,7 +477,7 @@ EXPORT void ZErrorsSuppress(int code)
 {
     zobj *error = obj_ref(t_last);
     void *arg[] = {&code, error};
-    raise_callbacks(&g_suppressed, call_suppressed, arg);
+    raise_callbacks(&g_suppressed, call_suppressed, arg, 0);
     obj_release(error);
 }
 

@@ -117,7 +117,7 @@ static void scan(void)
     unlock();
 
     for (int i = 0; i < changes.readers_added.count; i++)
-        raise_callbacks(&g_reader_added, call_reader, changes.readers_added.items[i]);
+        raise_callbacks(&g_reader_added, call_reader, changes.readers_added.items[i], 0);
     for (int i = 0; i < changes.cards_removed.count; i += 2) {
         zreader *r = (zreader *)changes.cards_removed.items[i];
         zcard *card = (zcard *)changes.cards_removed.items[i + 1];
@@ -127,14 +127,14 @@ static void scan(void)
         }
         raise_property_changed(&card->hdr, "IsRemoved");
         void *arg[] = {r, card};
-        raise_callbacks(&r->card_removed, call_card, arg);
+        raise_callbacks(&r->card_removed, call_card, arg, 0);
     }
     for (int i = 0; i < changes.readers_removed.count; i++)
-        raise_callbacks(&g_reader_removed, call_reader, changes.readers_removed.items[i]);
+        raise_callbacks(&g_reader_removed, call_reader, changes.readers_removed.items[i], 0);
     for (int i = 0; i < changes.cards_added.count; i += 2) {
         zreader *r = (zreader *)changes.cards_added.items[i];
         void *arg[] = {r, changes.cards_added.items[i + 1]};
-        raise_callbacks(&r->card_added, call_card, arg);
+        raise_callbacks(&r->card_added, call_card, arg, 0);
     }
     list_clear(&changes.readers_added);
     list_clear(&changes.readers_removed);

@@ -142,7 +142,7 @@ void list_clear(zlist *list);
 zobj **list_snapshot(zlist *list, int *count);
 void snapshot_release(zobj **items, int count);
 int raise_property_changed(zobj *obj, const char *name);
-int raise_callbacks(zlist *list, int (*call)(zcallback *cb, void *arg), void *arg);
+int raise_callbacks(zlist *list, int (*call)(zcallback *cb, void *arg), void *arg, int stop_on_error);
 
 /* readers.c */
 const char *reader_dir(const zreader *reader);

@@ -237,26 +237,26 @@ namespace DravaVex.Forms
                 TimeSpan sleepTime = TimeSpan.Zero;
                 switch (e.State)
                 {
-                    case ZEnrollState.FingerUp:
+                    case ZEnrollState.PutFinger:
                         // The "Enrolling N finger." prefix appears only on the first touch, when
                         // no samples are collected yet.
                         message = $"{(samplesAlreadyCollected == 0 ? $"Enrolling {fingerNumber + 1} finger. " : "")}{GetPlacementInstructions(samplesAlreadyCollected)}";
                         animation = GetPlacementAnimations(samplesAlreadyCollected);
                         break;
 
-                    case ZEnrollState.FingerDown:
+                    case ZEnrollState.HoldFinger:
                         message = "Please keep finger on sensor until BEEP ...";
                         animation = Resources.Animation_Hold;
                         break;
 
-                    case ZEnrollState.FingerSampleCaptured:
+                    case ZEnrollState.FingerSampleRegistered:
                         System.Console.Beep();
                         message = $"Please lift the finger up from the sensor ...\r\nFinger captured, touches left: {samplesToCollect}";
                         animation = Resources.Animation_HoldDone;
                         animationLooped = false;
                         break;
 
-                    case ZEnrollState.FingerRemovedTooFast:
+                    case ZEnrollState.LiftFingerTooFast:
                         message = "Finger is lifted too fast. Please follow the depicted instructions.";
                         animation = Resources.Animation_LiftTooFast;
                         animationLooped = false;
@@ -265,10 +265,10 @@ namespace DravaVex.Forms
                         sleepTime = TimeSpan.FromSeconds(4);
                         break;
 
-                    case ZEnrollState.Complete:
+                    case ZEnrollState.None:
                         break;
 
-                    case ZEnrollState.AbortedDueBadCoverage:
+                    case ZEnrollState.BadSensorCoverage:
                         message = "Bad sensor coverage, please lift up the finger and retry ...";
                         animation = Resources.Animation_BadCoverage;
                         animationLooped = false;
@@ -291,7 +291,7 @@ namespace DravaVex.Forms
 
             try
             {
-                ZEnrollResult result = card.Enroll(fingerNumber);
+                ZEnrollResult result = card.Enroll(fingerNumber, ZFingerPosition.Unknown);
                 return result == ZEnrollResult.Success;
             }
             finally
@@ -485,9 +485,9 @@ namespace DravaVex.Forms
                     return () => // Done successfully
                     {
                         SetControl(_resultsControl, card);
-                        _resultsControl.Title = result == ZVerifyResult.FingerMatched ? "Authenticated" : $"Not Authenticated, BTC = {c.BioTryCounter}";
+                        _resultsControl.Title = result == ZVerifyResult.Match ? "Authenticated" : $"Not Authenticated, BTC = {c.BioTryCounter}";
                         _resultsControl.Description = "";
-                        _resultsControl.Image = result == ZVerifyResult.FingerMatched ? Resources.Success : Resources.Fail;
+                        _resultsControl.Image = result == ZVerifyResult.Match ? Resources.Success : Resources.Fail;
                     };
                 }
                 catch (Exception ex)

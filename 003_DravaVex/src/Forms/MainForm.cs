@@ -253,23 +253,23 @@ namespace DravaVex.Forms
 
 				switch (e.State)
 				{
-					case ZEnrollState.Placement:
+					case ZEnrollState.PutFinger:
 						// The finger number is added to the title only before the first sample.
 						title = $"{(current == 0 ? $"Enrolling {fingerNumber + 1} finger. " : "")}" + GetPlacementInstructions(current);
 						animation = GetPlacementAnimations(current);
 						break;
-					case ZEnrollState.Hold:
+					case ZEnrollState.HoldFinger:
 						title = $"Please keep finger on sensor until BEEP ...";
 						animation = Resources.Animation_Hold;
 						break;
-					case ZEnrollState.Capture:
+					case ZEnrollState.FingerSampleRegistered:
 						// The beep tells the user to lift the finger.
 						Console.Beep();
 						title = $"Please lift the finger up from the sensor ...\r\nFinger captured, touches left: {remaining}";
 						animation = Resources.Animation_HoldDone;
 						isAnimationLooped = false;
 						break;
-					case ZEnrollState.FingerNotLifted:
+					case ZEnrollState.LiftFingerTooFast:
 						title = $"Finger is lifted too fast. Please follow the depicted instructions.";
 						animation = Resources.Animation_LiftTooFast;
 						isAnimationLooped = false;
@@ -277,7 +277,7 @@ namespace DravaVex.Forms
 						// handler returns.
 						waitTime = TimeSpan.FromSeconds(4);
 						break;
-					case ZEnrollState.Invalid:
+					case ZEnrollState.BadSensorCoverage:
 						title = $"Bad sensor coverage, please lift up the finger and retry ...";
 						animation = Resources.Animation_BadCoverage;
 						isAnimationLooped = false;
@@ -303,7 +303,7 @@ namespace DravaVex.Forms
 			card.EnrollState += HandleEvent;
 			try
 			{
-				return card.Enroll(fingerNumber, ZFingerPosition.Auto) == ZEnrollResult.Success;
+				return card.Enroll(fingerNumber, ZFingerPosition.Unknown) == ZEnrollResult.Success;
 			}
 			finally
 			{
@@ -391,7 +391,7 @@ namespace DravaVex.Forms
 						_resultsControl.Image = Resources.Fail;
 						// If the card was removed, closing this screen leads back to reader
 						// selection; otherwise it leads to the action menu.
-						_resultsControl.CloseType = card == null || card.IsRemoved ? CloseType.Fail : CloseType.Ok;
+						_resultsControl.CloseType = card == null || card.IsRemoved ? CloseType.Fail : CloseType.Success;
 					};
 				}
 			}));
@@ -441,7 +441,7 @@ namespace DravaVex.Forms
 						_resultsControl.Title = "Failed";
 						_resultsControl.Description = "De-Enrollment failed. Reason: " + e.Message;
 						_resultsControl.Image = Resources.Fail;
-						_resultsControl.CloseType = card == null || card.IsRemoved ? CloseType.Fail : CloseType.Ok;
+						_resultsControl.CloseType = card == null || card.IsRemoved ? CloseType.Fail : CloseType.Success;
 					};
 				}
 			}));
@@ -498,9 +498,9 @@ namespace DravaVex.Forms
 					return delegate
 					{
 						SetControl(_resultsControl, card);
-						_resultsControl.Title = result == ZVerifyResult.Success ? "Authenticated" : $"Not Authenticated, BTC = {brisariaCard.BioTryCounter}";
+						_resultsControl.Title = result == ZVerifyResult.Match ? "Authenticated" : $"Not Authenticated, BTC = {brisariaCard.BioTryCounter}";
 						_resultsControl.Description = "";
-						_resultsControl.Image = result == ZVerifyResult.Success ? Resources.Success : Resources.Fail;
+						_resultsControl.Image = result == ZVerifyResult.Match ? Resources.Success : Resources.Fail;
 					};
 				}
 				catch (Exception e)
@@ -512,7 +512,7 @@ namespace DravaVex.Forms
 						_resultsControl.Title = "Failed";
 						_resultsControl.Description = "Authenticate failed. Reason: " + e.Message;
 						_resultsControl.Image = Resources.Fail;
-						_resultsControl.CloseType = card == null || card.IsRemoved ? CloseType.Fail : CloseType.Ok;
+						_resultsControl.CloseType = card == null || card.IsRemoved ? CloseType.Fail : CloseType.Success;
 					};
 				}
 			})));
@@ -534,7 +534,7 @@ namespace DravaVex.Forms
 					try
 					{
 						var sensorInfo = brisariaCard.GetSensorInfo();
-						if (sensorInfo.BistResult != ZBistResult.Pass)
+						if (sensorInfo.BistResult != ZBistResult.Success)
 						{
 							Messages.ShowWarning($"Sensor self-check was not successful: {sensorInfo.BistResult}");
 						}
@@ -614,7 +614,7 @@ namespace DravaVex.Forms
 		{
 			try
 			{
-				if (ReferenceEquals(sender, _selectorControl) && args.Type == CloseType.Ok)
+				if (ReferenceEquals(sender, _selectorControl) && args.Type == CloseType.Success)
 				{
 					_currentCard = (ZCard)args.Arguments[0];
 					_currentReader = _currentCard?.CardReader;
