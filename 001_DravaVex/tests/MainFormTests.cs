@@ -139,6 +139,12 @@ namespace DravaVex.Tests
 
                 Connect(app);
                 Assert.Equal("Reader A", CurrentCard(app).CardReader.Name);
+                // Each shown action stays in sight inside the menu's panel.
+                Assert.True(app.On(() =>
+                {
+                    Panel panel = App.Field<FlowLayoutPanel>(app.Current, "panel");
+                    return panel.Controls.Cast<Control>().Where(b => b.Visible).All(b => panel.ClientRectangle.Contains(b.Bounds));
+                }));
             }
         }
 

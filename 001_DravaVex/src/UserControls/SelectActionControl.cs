@@ -86,6 +86,9 @@ namespace DravaVex.UserControls
             // panel
             // 
             panel.Anchor = AnchorStyles.None;
+            // The panel grows to its buttons: font scaling shrinks it and them, but not their margins.
+            panel.AutoSize = true;
+            panel.WrapContents = false;
             panel.Controls.AddRange(new Control[] { buttonEnroll, buttonDeEnroll, buttonAuthenticate });
             panel.Location = new Point(250, 180);
             panel.Name = "panel";
