@@ -143,6 +143,41 @@ namespace DravaVex.Tests
         }
 
         /// <summary>
+        /// Answers the dialog that a job opens on its background worker. The UI thread waits until
+        /// the dialog is gone: Mono's X11 caret is one for all threads, and the UI thread's
+        /// painting would race the dialog's caret.
+        /// </summary>
+        public void WorkerDialog(Action<Form> answer)
+        {
+            var gate = new ManualResetEventSlim();
+            Form.BeginInvoke(new MethodInvoker(gate.Wait));
+            try
+            {
+                Form dialog = null;
+                WaitFor(() => (dialog = OpenDialog()) != null);
+                dialog.Invoke(new MethodInvoker(() => answer(dialog)));
+                WaitFor(() => dialog.IsDisposed);
+            }
+            finally
+            {
+                gate.Set();
+            }
+        }
+
+        private Form OpenDialog()
+        {
+            try
+            {
+                return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && f.Visible && f.IsHandleCreated);
+            }
+            catch (InvalidOperationException)
+            {
+                // The list changed while it was read; the next poll reads it again.
+                return null;
+            }
+        }
+
+        /// <summary>
         /// The results screen, once shown: its title and description.
         /// </summary>
         public string Results()

@@ -67,7 +67,7 @@ namespace DravaVex.Tests
 
         private static void AnswerPassphrase(App app, string passphrase)
         {
-            app.Dialog(dialog =>
+            app.WorkerDialog(dialog =>
             {
                 dialog.Controls.OfType<TextBox>().Single().Text = passphrase ?? "";
                 dialog.Controls.OfType<Button>().Single(b => b.Text == (passphrase != null ? "OK" : "Cancel")).PerformClick();
