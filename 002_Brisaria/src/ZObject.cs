@@ -337,7 +337,11 @@ namespace Brisaria
                             finally
                             {
                                 if (result == null || result.Handle != hZObject)
+                                {
                                     hZObject.Dispose();
+                                    // The wrapper closed the handle if it owned it, so the cleanup below must leave it
+                                    Marshal.WriteIntPtr(ptr, IntPtr.Zero);
+                                }
                             }
                         }
                         finally
@@ -352,8 +356,9 @@ namespace Brisaria
             }
             finally
             {
-                // Any slot left non-zero did not become an object, for example because an
-                // exception ended the loop early. Its handle is closed here so it is not leaked.
+                // Any slot left non-zero did not become an object and was not closed, for example
+                // because an exception ended the loop early. Its handle is closed here, when owned,
+                // so it is not leaked.
                 nint ptr = handles;
                 int written = Math.Min(count, length);
                 for (int i = 0; i < written; ptr = ptr + IntPtr.Size, i++)
@@ -362,7 +367,7 @@ namespace Brisaria
                     if (value == 0)
                         continue;
 
-                    HZObject hValue = new HZObject(value, true);
+                    HZObject hValue = new HZObject(value, ownsHandles);
                     hValue.Dispose();
                 }
 

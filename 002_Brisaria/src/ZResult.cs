@@ -66,7 +66,7 @@ namespace Brisaria
         public static void SuppressError(Exception error)
         {
             if (error == null)
-                throw new NullReferenceException(nameof(error));
+                throw new ArgumentNullException(nameof(error));
 
             ZErrors.Suppress(error);
         }

@@ -145,7 +145,8 @@ namespace Brisaria
 		}
 
 		/// <summary>
-		/// The registered type handles are disposed. ReverseTypeMap is not cleared here.
+		/// The registered type handles are disposed, and both maps are emptied so that no
+		/// registration with a disposed handle is found or kept in place of a new one.
 		/// </summary>
 		internal static void Clear()
 		{
@@ -155,6 +156,7 @@ namespace Brisaria
 					reg.Value.Handle.Dispose();
 
 				TypeMap.Clear();
+				ReverseTypeMap.Clear();
 			}
 
 			lock (WarmedUpTypes)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Brisaria.SmartCards;
 using Xunit;
 
@@ -98,6 +99,45 @@ public class ReaderTests
     Assert.True(card.IsRemoved);
     Assert.False(card.IsConnected);
     Assert.Null(reader.GetCard());
+  }
+
+  delegate int FreeProc(IntPtr ptr, IntPtr param);
+
+  [DllImport("ZCardClient")]
+  static extern int ZCallbackCreateExternal(IntPtr proc, IntPtr param, IntPtr freeProc, IntPtr equalsProc, IntPtr hashProc, out IntPtr value);
+
+  [DllImport("ZCardClient")]
+  static extern int ZObjectGet(IntPtr obj, out IntPtr value);
+
+  [DllImport("ZCardClient")]
+  static extern int ZObjectDispose(IntPtr obj);
+
+  /// <summary>
+  /// A listed handle of the wrong type fails the list; it is closed once when the list owns it,
+  /// and not at all when it doesn't. The object's free procedure tells when its last reference goes.
+  /// </summary>
+  [Fact]
+  public void AListedHandleOfTheWrongTypeIsClosedOnlyByItsOwner()
+  {
+    int freed = 0;
+    FreeProc free = (_, _) => { freed++; return 0; };
+    IntPtr pFree = Marshal.GetFunctionPointerForDelegate(free);
+    Assert.Equal(0, ZCallbackCreateExternal(pFree, IntPtr.Zero, pFree, IntPtr.Zero, IntPtr.Zero, out IntPtr h));
+    foreach (bool ownsHandles in new[] { false, true })
+    {
+      if (ownsHandles)
+        ZObjectGet(h, out _); // the reference that the list hands over
+      Assert.Throws<InvalidCastException>(() => ZObject.GetObjects<ZCardReader>((values, length) =>
+      {
+        if (length > 0)
+          Marshal.WriteIntPtr(values, h);
+        return 1;
+      }, ownsHandles, false));
+      Assert.Equal(0, freed);
+    }
+    ZObjectDispose(h);
+    Assert.Equal(1, freed);
+    GC.KeepAlive(free);
   }
 
   [Fact]

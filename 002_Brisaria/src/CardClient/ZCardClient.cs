@@ -5,7 +5,8 @@ namespace Brisaria.CardClient
 		public const string LibraryName = "ZCardClient";
 
 		/// <summary>
-		/// Import warm-up runs before the first use of the library constant's owner.
+		/// Reading the constant LibraryName never runs this; ZCardReaderManager's static
+		/// constructor does the import warm-up before any reader or card is had.
 		/// </summary>
 		static ZCardClient()
 		{

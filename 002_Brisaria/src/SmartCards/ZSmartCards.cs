@@ -13,8 +13,9 @@ internal static class ZSmartCards
 
     static ZSmartCards()
     {
-        // Runs before any member of this class is first used, so the native imports are warmed up
-        // before LibraryName is read through this class.
+        // LibraryName is a constant, compiled into its readers, so reading it never runs this;
+        // ZCardReaderManager's static constructor warms the native imports up before any reader
+        // or card is had.
         ZImports.WarmUp();
     }
 }

@@ -14,7 +14,8 @@ internal static class ZSmartCardsBrisariaCard
 
     static ZSmartCardsBrisariaCard()
     {
-        // Warms up the native imports before this class's LibraryName is first used.
+        // Reading the constant LibraryName never runs this; ZCardReaderManager's static
+        // constructor warms the native imports up before any card is had.
         ZImports.WarmUp();
     }
 }
