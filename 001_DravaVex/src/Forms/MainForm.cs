@@ -213,7 +213,7 @@ namespace DravaVex.Forms
 
         /// <summary>
         /// Enrolls one finger and returns true only on ZEnrollResult.Success. RunEnroll treats
-        /// false as a user cancellation, not an error.
+        /// false as a user cancellation, not an error, so a timeout is thrown instead.
         /// </summary>
         private bool Enroll(BackgroundWorker worker, ZBrisariaCard card, int fingerNumber)
         {
@@ -292,6 +292,8 @@ namespace DravaVex.Forms
             try
             {
                 ZEnrollResult result = card.Enroll(fingerNumber, ZFingerPosition.Unknown);
+                if (result == ZEnrollResult.Timeout)
+                    throw new TimeoutException("Finger not found before timeout");
                 return result == ZEnrollResult.Success;
             }
             finally

@@ -226,8 +226,9 @@ namespace DravaVex.Forms
 		}
 
 		/// <summary>
-		/// Enrolls one finger and turns the card's state events into progress reports. It returns
-		/// false for any result but Success, and the handler is detached even if Enroll throws.
+		/// Enrolls one finger and turns the card's state events into progress reports. It throws on
+		/// a timeout, which RunEnroll shows as a failure, and returns false when canceled; the
+		/// handler is detached even if Enroll throws.
 		/// </summary>
 		private bool Enroll(BackgroundWorker worker, ZBrisariaCard card, int fingerNumber)
 		{
@@ -303,7 +304,13 @@ namespace DravaVex.Forms
 			card.EnrollState += HandleEvent;
 			try
 			{
-				return card.Enroll(fingerNumber, ZFingerPosition.Unknown) == ZEnrollResult.Success;
+				var result = card.Enroll(fingerNumber, ZFingerPosition.Unknown);
+				if (result == ZEnrollResult.Timeout)
+				{
+					throw new TimeoutException("Finger not found before timeout");
+				}
+
+				return result == ZEnrollResult.Success;
 			}
 			finally
 			{
