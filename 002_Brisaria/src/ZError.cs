@@ -61,7 +61,7 @@ static class ZError
     IList<Exception>? innerExceptions = error.InnerException == null ? null : new[] { error.InnerException };
     string? callStack = error.StackTrace;
 
-    if (code == -805)
+    if (code == Codes.DotNet)
     {
       Type type = error.GetType();
       message = message.Length == 0 ? type.ToString() : $"{type}: {message}";

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.IO;
 
@@ -14,7 +15,7 @@ internal sealed class ZIOException : IOException, IBrisariaException {
   public override string StackTrace { get { return _callStack + base.StackTrace; } }
 
   /// <summary>
-  /// -700 marks an I/O error from the native library.
+  /// Codes.IO marks an I/O error from the native library.
   /// </summary>
-  public int Code { get { return -700; } }
+  public int Code { get { return Codes.IO; } }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Security;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Security;
 
@@ -16,5 +17,5 @@ internal sealed class ZSecurityException : SecurityException, IBrisariaException
   /// </summary>
   public override string StackTrace { get { return _callStack + base.StackTrace; } }
 
-  public int Code { get { return -606; } }
+  public int Code { get { return Codes.Security; } }
 }

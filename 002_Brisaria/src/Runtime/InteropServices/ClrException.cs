@@ -1,5 +1,5 @@
 using System;
-using Brisaria.Interop;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Runtime.InteropServices;
 
@@ -21,10 +21,10 @@ public sealed class ClrException : BrisariaExternalException {
   }
 
   /// <summary>
-  /// With no explicit code, -805 marks a CLR error.
+  /// With no explicit code, Codes.DotNet marks a CLR error.
   /// </summary>
   internal ClrException(string message, int errorCode, string callStack, Exception? innerException)
-    : this(-805, message, errorCode, callStack, innerException) {
+    : this(Codes.DotNet, message, errorCode, callStack, innerException) {
   }
 
 }

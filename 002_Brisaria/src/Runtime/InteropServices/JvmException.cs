@@ -1,5 +1,5 @@
 using System;
-using Brisaria.Interop;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Runtime.InteropServices;
 
@@ -19,11 +19,11 @@ public sealed class JvmException : BrisariaExternalException {
   }
 
   /// <summary>
-  /// With no explicit code, -804 marks a JVM error. The null call stack becomes an empty string in
-  /// the base class.
+  /// With no explicit code, Codes.VirtualMachine marks a JVM error. The null call stack becomes
+  /// an empty string in the base class.
   /// </summary>
   internal JvmException(string message, string callStack, Exception? innerException)
-    : this(-804, message, callStack, innerException) {
+    : this(Codes.VirtualMachine, message, callStack, innerException) {
   }
 
 }

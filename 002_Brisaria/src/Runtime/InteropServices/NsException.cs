@@ -1,5 +1,5 @@
 using System;
-using Brisaria.Interop;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Runtime.InteropServices;
 
@@ -21,10 +21,10 @@ public sealed class NsException : BrisariaExternalException {
   }
 
   /// <summary>
-  /// With no explicit code, -806 marks an NS error.
+  /// With no explicit code, Codes.Objective_C marks an NS error.
   /// </summary>
   internal NsException(string message, int errorCode, string callStack, Exception? innerException)
-    : this(-806, message, errorCode, callStack, innerException) {
+    : this(Codes.Objective_C, message, errorCode, callStack, innerException) {
   }
 
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Brisaria.Interop;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Runtime.InteropServices;
 
@@ -26,7 +26,7 @@ public sealed class SysException : BrisariaExternalException {
   }
 
   internal SysException(string message, int errno, string callStack, Exception? innerException)
-    : this(-801, message, errno, callStack, innerException) {
+    : this(Codes.Sys, message, errno, callStack, innerException) {
   }
 
   // methods

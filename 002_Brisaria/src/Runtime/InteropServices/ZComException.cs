@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using Brisaria.Interop;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Runtime.InteropServices;
 
@@ -9,12 +9,12 @@ internal sealed class ZComException : COMException, IBrisariaException {
 
   internal ZComException(string message, int errorCode, string callStack, Exception? innerException)
     : base(message, innerException) {
-    // HResult carries the COM error code, while Code stays fixed at -803.
+    // HResult carries the COM error code, while Code stays fixed at Codes.COM.
     HResult = errorCode;
     _callStack = callStack;
   }
 
   public override string StackTrace { get { return _callStack + base.StackTrace; } }
 
-  public int Code { get { return -803; } }
+  public int Code { get { return Codes.COM; } }
 }

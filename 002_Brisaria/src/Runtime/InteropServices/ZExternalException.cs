@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using Brisaria.Interop;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Runtime.InteropServices;
 
@@ -28,5 +28,5 @@ internal sealed class ZExternalException : ExternalException, IBrisariaException
 
   public override string StackTrace { get { return _callStack + base.StackTrace; } }
 
-  public int Code { get { return -800; } }
+  public int Code { get { return Codes.External; } }
 }

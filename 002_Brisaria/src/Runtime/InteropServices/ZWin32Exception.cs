@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
-using Brisaria.Interop;
+using Brisaria.ComponentModel;
 
 namespace Brisaria.Runtime.InteropServices;
 
@@ -36,5 +36,5 @@ internal sealed class ZWin32Exception : Win32Exception, IBrisariaException {
 
   public override string StackTrace { get { return _callStack + base.StackTrace; } }
 
-  public int Code { get { return -802; } }
+  public int Code { get { return Codes.Win32; } }
 }
