@@ -49,7 +49,7 @@ namespace Brisaria
 					// The targets are compared with object.Equals, so for CallbackParameter the
 					// comparison is by delegate.
 					result = Equals(handle.Target, otherHandle.Target);
-					return 0;
+					return ZResult.Ok;
 				}
 				catch (Exception exception)
 				{
@@ -68,7 +68,7 @@ namespace Brisaria
 					// handle allocated.
 					if (pParam == IntPtr.Zero)
 						GCHandle.FromIntPtr(ptr).Free();
-					return 0;
+					return ZResult.Ok;
 				}
 				catch (Exception exception)
 				{
@@ -82,7 +82,7 @@ namespace Brisaria
 				{
 					var handle = GCHandle.FromIntPtr(ptr);
 					value = handle.Target.GetHashCode();
-					return 0;
+					return ZResult.Ok;
 				}
 				catch (Exception exception)
 				{

@@ -78,7 +78,7 @@ namespace Brisaria.SmartCards
         var e = new ZCardReaderCardEventArgs(FromHandle<ZCard>(hCard, false, true));
 
         ((EventHandler<ZCardReaderCardEventArgs>) arg.Delegate).Invoke(sender, e);
-        return (Int32) ZResult.Ok;
+        return ZResult.Ok;
       }
       catch (Exception ex)
       {

@@ -112,7 +112,7 @@ namespace Brisaria.SmartCards
         var e = new ZCardReaderManagerCardReaderEventArgs(ZObject.FromHandle<ZCardReader>(hCardReader, false, true));
 
         ((EventHandler<ZCardReaderManagerCardReaderEventArgs>) arg.Delegate).Invoke(null, e);
-        return (Int32) ZResult.Ok;
+        return ZResult.Ok;
       }
       catch (Exception ex)
       {

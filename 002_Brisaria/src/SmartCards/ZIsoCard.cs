@@ -49,6 +49,6 @@ public class ZIsoCard : ZCard
     {
         // A null aid throws NullReferenceException on aid.Length before the native call; the size
         // passed is always the full array length.
-        ZResult.Check(ZIsoCardSelectWithAid(Handle, aid, (nuint)(uint)aid.Length));
+        ZResult.Check(ZIsoCardSelectWithAid(Handle, aid, (nuint)aid.Length));
     }
 }

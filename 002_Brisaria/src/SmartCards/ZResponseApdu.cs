@@ -65,7 +65,7 @@ public sealed class ZResponseApdu : ZObject
         }
 
         // The size is taken from data.Length, so the whole array is always sent.
-        ZResult.Check(ZResponseApduCreateWithData(statusWord, data, (nuint)(uint)data.Length, out HZObject value));
+        ZResult.Check(ZResponseApduCreateWithData(statusWord, data, (nuint)data.Length, out HZObject value));
         return value;
     }
 

@@ -166,8 +166,8 @@ public sealed class ZBrisariaCard : ZGpCard {
       // reference rule those flags select is not visible here.
       ZDravaVexStateEvent e = new(FromHandle<ZEnrollSession>(hEnrollSession, false, true), state);
       ((EventHandler<ZDravaVexStateEvent>)callback.Delegate).Invoke(source, e);
-      // Zero tells the native side the handler completed without error.
-      return 0;
+      // Ok tells the native side the handler completed without error.
+      return ZResult.Ok;
     }
     catch (Exception ex) {
       return ZResult.SetLastError(ex);
