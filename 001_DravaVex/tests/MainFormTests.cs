@@ -183,7 +183,7 @@ namespace DravaVex.Tests
         private static string Import(App app, string csv)
         {
             OpenFileDialog fileDialog = app.On(() => App.Field<OpenFileDialog>(app.Current, "openCsvFileDialog"));
-            app.Click("buttonSettings");
+            app.Click("buttonImport");
             app.Dialog(_ =>
             {
                 App.Field<ComboBox>(fileDialog, "fileNameComboBox").Text = csv;

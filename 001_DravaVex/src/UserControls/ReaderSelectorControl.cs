@@ -32,11 +32,11 @@ namespace DravaVex.UserControls
         private Label labelSelectReader;
         private TableLayoutPanel tableLayoutPanel;
         private Panel panel;
-        private Panel panelBottomLef;
-        private Button buttonSettings;
+        private Panel panelBottomLeft;
+        private Button buttonImport;
         private Panel panelBottomCenter;
         private OpenFileDialog openCsvFileDialog;
-        private PictureBox pictureBox1;
+        private PictureBox pictureBoxBanner;
 
         public ReaderSelectorControl(ICardRepository cardRepository)
         {
@@ -61,16 +61,16 @@ namespace DravaVex.UserControls
             labelSelectReader = new Label();
             tableLayoutPanel = new TableLayoutPanel();
             panel = new Panel();
-            panelBottomLef = new Panel();
+            panelBottomLeft = new Panel();
             panelBottomCenter = new Panel();
-            buttonSettings = new Button();
-            pictureBox1 = new PictureBox();
+            buttonImport = new Button();
+            pictureBoxBanner = new PictureBox();
             openCsvFileDialog = new OpenFileDialog();
             tableLayoutPanel.SuspendLayout();
             panel.SuspendLayout();
-            panelBottomLef.SuspendLayout();
+            panelBottomLeft.SuspendLayout();
             panelBottomCenter.SuspendLayout();
-            ((System.ComponentModel.ISupportInitialize)pictureBox1).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)pictureBoxBanner).BeginInit();
             SuspendLayout();
             // 
             // buttonConnect
@@ -116,7 +116,7 @@ namespace DravaVex.UserControls
             tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 500F));
             tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
             tableLayoutPanel.Controls.Add(panel, 1, 1);
-            tableLayoutPanel.Controls.Add(panelBottomLef, 0, 2);
+            tableLayoutPanel.Controls.Add(panelBottomLeft, 0, 2);
             tableLayoutPanel.Controls.Add(panelBottomCenter, 1, 2);
             tableLayoutPanel.Dock = DockStyle.Fill;
             tableLayoutPanel.Location = new Point(0, 0);
@@ -141,21 +141,21 @@ namespace DravaVex.UserControls
             panel.Size = new Size(492, 324);
             panel.TabIndex = 0;
             // 
-            // panelBottomLef
+            // panelBottomLeft
             // 
-            panelBottomLef.BackColor = Color.White;
-            panelBottomLef.Controls.Add(buttonSettings);
-            panelBottomLef.Dock = DockStyle.Fill;
-            panelBottomLef.Location = new Point(4, 415);
-            panelBottomLef.Margin = new Padding(4);
-            panelBottomLef.Name = "panelBottomLef";
-            panelBottomLef.Size = new Size(344, 71);
-            panelBottomLef.TabIndex = 3;
+            panelBottomLeft.BackColor = Color.White;
+            panelBottomLeft.Controls.Add(buttonImport);
+            panelBottomLeft.Dock = DockStyle.Fill;
+            panelBottomLeft.Location = new Point(4, 415);
+            panelBottomLeft.Margin = new Padding(4);
+            panelBottomLeft.Name = "panelBottomLeft";
+            panelBottomLeft.Size = new Size(344, 71);
+            panelBottomLeft.TabIndex = 3;
             // 
             // panelBottomCenter
             // 
             tableLayoutPanel.SetColumnSpan(panelBottomCenter, 2);
-            panelBottomCenter.Controls.Add(pictureBox1);
+            panelBottomCenter.Controls.Add(pictureBoxBanner);
             panelBottomCenter.Dock = DockStyle.Fill;
             panelBottomCenter.Location = new Point(356, 415);
             panelBottomCenter.Margin = new Padding(4);
@@ -163,32 +163,32 @@ namespace DravaVex.UserControls
             panelBottomCenter.Size = new Size(845, 71);
             panelBottomCenter.TabIndex = 4;
             // 
-            // buttonSettings
+            // buttonImport
             // 
-            buttonSettings.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            buttonSettings.Image = Properties.Resources.FileToTable_16x;
-            buttonSettings.Location = new Point(4, 13);
-            buttonSettings.Margin = new Padding(4);
-            buttonSettings.Name = "buttonSettings";
-            buttonSettings.Size = new Size(118, 55);
-            buttonSettings.TabIndex = 0;
-            buttonSettings.Text = "&Import";
-            buttonSettings.TextAlign = ContentAlignment.MiddleRight;
-            buttonSettings.TextImageRelation = TextImageRelation.ImageBeforeText;
-            buttonSettings.UseVisualStyleBackColor = true;
-            buttonSettings.Click += new EventHandler(buttonSettings_Click);
+            buttonImport.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            buttonImport.Image = Properties.Resources.FileToTable_16x;
+            buttonImport.Location = new Point(4, 13);
+            buttonImport.Margin = new Padding(4);
+            buttonImport.Name = "buttonImport";
+            buttonImport.Size = new Size(118, 55);
+            buttonImport.TabIndex = 0;
+            buttonImport.Text = "&Import";
+            buttonImport.TextAlign = ContentAlignment.MiddleRight;
+            buttonImport.TextImageRelation = TextImageRelation.ImageBeforeText;
+            buttonImport.UseVisualStyleBackColor = true;
+            buttonImport.Click += new EventHandler(buttonImport_Click);
             // 
-            // pictureBox1
+            // pictureBoxBanner
             // 
-            pictureBox1.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            pictureBox1.Image = Properties.Resources.BrisariaBanner;
-            pictureBox1.Location = new Point(666, 25);
-            pictureBox1.Margin = new Padding(4);
-            pictureBox1.Name = "pictureBox1";
-            pictureBox1.Size = new Size(175, 43);
-            pictureBox1.SizeMode = PictureBoxSizeMode.Zoom;
-            pictureBox1.TabIndex = 0;
-            pictureBox1.TabStop = false;
+            pictureBoxBanner.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            pictureBoxBanner.Image = Properties.Resources.BrisariaBanner;
+            pictureBoxBanner.Location = new Point(666, 25);
+            pictureBoxBanner.Margin = new Padding(4);
+            pictureBoxBanner.Name = "pictureBoxBanner";
+            pictureBoxBanner.Size = new Size(175, 43);
+            pictureBoxBanner.SizeMode = PictureBoxSizeMode.Zoom;
+            pictureBoxBanner.TabIndex = 0;
+            pictureBoxBanner.TabStop = false;
             // 
             // openCsvFileDialog
             // 
@@ -206,9 +206,9 @@ namespace DravaVex.UserControls
             Size = new Size(1205, 490);
             tableLayoutPanel.ResumeLayout(false);
             panel.ResumeLayout(false);
-            panelBottomLef.ResumeLayout(false);
+            panelBottomLeft.ResumeLayout(false);
             panelBottomCenter.ResumeLayout(false);
-            ((System.ComponentModel.ISupportInitialize)pictureBox1).EndInit();
+            ((System.ComponentModel.ISupportInitialize)pictureBoxBanner).EndInit();
             ResumeLayout(false);
         }
 
@@ -309,7 +309,7 @@ namespace DravaVex.UserControls
         /// Cards whose CPLC is already in the store are skipped. Parsing is lazy, so rows before a
         /// malformed one are already saved when the error message appears.
         /// </summary>
-        private void buttonSettings_Click(object sender, System.EventArgs e)
+        private void buttonImport_Click(object sender, System.EventArgs e)
         {
             try
             {
@@ -342,10 +342,7 @@ namespace DravaVex.UserControls
         {
             foreach(IDictionary<string, string> row in ParseCsv(filePath))
             {
-                Card card = new Card
-                {
-                        
-                };
+                Card card = new Card();
 
                 // Only the column's presence is checked. An empty cell still passes and is stored
                 // as it is.
@@ -409,7 +406,7 @@ namespace DravaVex.UserControls
                         if (string.IsNullOrWhiteSpace(key))
                             continue;
 
-                        row.Add(headers[fieldIndex].ToLower(), fields[fieldIndex]);
+                        row.Add(key, fields[fieldIndex]);
                     }
 
                     yield return row;

@@ -30,7 +30,7 @@ namespace DravaVex.Forms {
             this.panelCenter = new System.Windows.Forms.Panel();
             this.tableLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
             this.panelTop = new System.Windows.Forms.Panel();
-            this.label2 = new System.Windows.Forms.Label();
+            this.labelConfidential = new System.Windows.Forms.Label();
             this.labelVersion = new System.Windows.Forms.Label();
             this.backgroundWorker = new System.ComponentModel.BackgroundWorker();
             this.tableLayoutPanel.SuspendLayout();
@@ -64,7 +64,7 @@ namespace DravaVex.Forms {
             // 
             // panelTop
             // 
-            this.panelTop.Controls.Add(this.label2);
+            this.panelTop.Controls.Add(this.labelConfidential);
             this.panelTop.Controls.Add(this.labelVersion);
             this.panelTop.Dock = System.Windows.Forms.DockStyle.Fill;
             this.panelTop.Location = new System.Drawing.Point(3, 3);
@@ -72,15 +72,15 @@ namespace DravaVex.Forms {
             this.panelTop.Size = new System.Drawing.Size(778, 12);
             this.panelTop.TabIndex = 5;
             // 
-            // label2
+            // labelConfidential
             // 
-            this.label2.AutoSize = true;
-            this.label2.Dock = System.Windows.Forms.DockStyle.Left;
-            this.label2.Location = new System.Drawing.Point(0, 0);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(222, 12);
-            this.label2.TabIndex = 6;
-            this.label2.Text = "CONFIDENTIAL AUTHORIZED USE ONLY";
+            this.labelConfidential.AutoSize = true;
+            this.labelConfidential.Dock = System.Windows.Forms.DockStyle.Left;
+            this.labelConfidential.Location = new System.Drawing.Point(0, 0);
+            this.labelConfidential.Name = "labelConfidential";
+            this.labelConfidential.Size = new System.Drawing.Size(222, 12);
+            this.labelConfidential.TabIndex = 6;
+            this.labelConfidential.Text = "CONFIDENTIAL AUTHORIZED USE ONLY";
             // 
             // labelVersion
             // 
@@ -123,7 +123,7 @@ namespace DravaVex.Forms {
         private System.Windows.Forms.Panel panelCenter;
         private System.Windows.Forms.TableLayoutPanel tableLayoutPanel;
         private System.Windows.Forms.Panel panelTop;
-        private System.Windows.Forms.Label label2;
+        private System.Windows.Forms.Label labelConfidential;
         private System.Windows.Forms.Label labelVersion;
         private System.ComponentModel.BackgroundWorker backgroundWorker;
     }
