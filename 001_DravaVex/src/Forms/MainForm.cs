@@ -229,8 +229,8 @@ namespace DravaVex.Forms
                 // Percent per sample. For example, with 10 samples each is worth 10.0, so 3
                 // collected gives progress 30.
                 double samplePercentage = 100.0 / totalFingerSamples;
-                string message = "";
-                string header = $"Finger: {fingerNumber + 1}, Progress: {samplesAlreadyCollected} / {totalFingerSamples}";
+                string title = "";
+                string description = $"Finger: {fingerNumber + 1}, Progress: {samplesAlreadyCollected} / {totalFingerSamples}";
                 Image animation = null;
                 bool animationLooped = true;
                 int animationMaxFrames = 0;
@@ -240,27 +240,27 @@ namespace DravaVex.Forms
                     case ZEnrollState.PutFinger:
                         // The "Enrolling N finger." prefix appears only on the first touch, when
                         // no samples are collected yet.
-                        message = $"{(samplesAlreadyCollected == 0 ? $"Enrolling {fingerNumber + 1} finger. " : "")}{GetPlacementInstructions(samplesAlreadyCollected)}";
+                        title = $"{(samplesAlreadyCollected == 0 ? $"Enrolling {fingerNumber + 1} finger. " : "")}{GetPlacementInstructions(samplesAlreadyCollected)}";
                         animation = GetPlacementAnimations(samplesAlreadyCollected);
                         break;
 
                     case ZEnrollState.HoldFinger:
-                        message = "Please keep finger on sensor until BEEP ...";
+                        title = "Please keep finger on sensor until BEEP ...";
                         animation = Resources.Animation_Hold;
                         break;
 
                     case ZEnrollState.FingerSampleRegistered:
                         System.Console.Beep();
-                        message = $"Please lift the finger up from the sensor ...\r\nFinger captured, touches left: {samplesToCollect}";
+                        title = $"Please lift the finger up from the sensor ...\r\nFinger captured, touches left: {samplesToCollect}";
                         animation = Resources.Animation_HoldDone;
                         animationLooped = false;
                         break;
 
                     case ZEnrollState.LiftFingerTooFast:
-                        message = "Finger is lifted too fast. Please follow the depicted instructions.";
+                        title = "Finger is lifted too fast. Please follow the depicted instructions.";
                         animation = Resources.Animation_LiftTooFast;
                         animationLooped = false;
-                        // The only nonzero pause; it keeps the too-fast message up for 4 s before
+                        // The only nonzero pause; it keeps the too-fast title up for 4 s before
                         // the next state can replace it.
                         sleepTime = TimeSpan.FromSeconds(4);
                         break;
@@ -269,20 +269,20 @@ namespace DravaVex.Forms
                         break;
 
                     case ZEnrollState.BadSensorCoverage:
-                        message = "Bad sensor coverage, please lift up the finger and retry ...";
+                        title = "Bad sensor coverage, please lift up the finger and retry ...";
                         animation = Resources.Animation_BadCoverage;
                         animationLooped = false;
                         break;
                 }
 
-                // Complete, and any state not listed, leave the message empty, so nothing is
+                // Complete, and any state not listed, leave the title empty, so nothing is
                 // reported for them.
-                if (!string.IsNullOrWhiteSpace(message))
+                if (!string.IsNullOrWhiteSpace(title))
                 {
                     if (animation != null)
-                        worker.ReportProgress(0, new UserState(message, header, animation, animationLooped, animationMaxFrames));
+                        worker.ReportProgress(0, new UserState(title, description, animation, animationLooped, animationMaxFrames));
                     else
-                        worker.ReportProgress(0, new UserState(message, header, true, (int)(samplesAlreadyCollected * samplePercentage)));
+                        worker.ReportProgress(0, new UserState(title, description, true, (int)(samplesAlreadyCollected * samplePercentage)));
 
                     Thread.Sleep(sleepTime);
                 }
@@ -474,8 +474,7 @@ namespace DravaVex.Forms
                             };
                         }
 
-                        bool isFingerPresent = c.IsFingerPresent();
-                        if (isFingerPresent)
+                        if (c.IsFingerPresent())
                             break;
                     }
 

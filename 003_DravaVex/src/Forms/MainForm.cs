@@ -242,7 +242,7 @@ namespace DravaVex.Forms
 				var current = total - remaining;
 				// Percent for each sample: with 10 samples this gives 10.0, so 3 captured samples
 				// report 30.
-				var sectionPercentage = 100.0 / total;
+				var samplePercentage = 100.0 / total;
 
 				var title = "";
 				var description = $"Finger: {fingerNumber + 1}, Progress: {current} / {total}";
@@ -294,7 +294,7 @@ namespace DravaVex.Forms
 					}
 					else
 					{
-						worker.ReportProgress(0, new UserState(title, description, true, (int)(current * sectionPercentage)));
+						worker.ReportProgress(0, new UserState(title, description, true, (int)(current * samplePercentage)));
 					}
 
 					Thread.Sleep(waitTime);
@@ -466,7 +466,7 @@ namespace DravaVex.Forms
 			_slimPanel.Card = null;
 			_progressControl.SetTop(_slimPanel);
 
-			backgroundWorker.RunWorkerAsync(new Func<BackgroundWorker, DoWorkEventArgs, Action>(((worker, args) =>
+			backgroundWorker.RunWorkerAsync(new Func<BackgroundWorker, DoWorkEventArgs, Action>((worker, args) =>
 			{
 				worker.ReportProgress(0, new UserState("Authentication", "Please put your finger on fingerprint sensor ...", false, 0));
 				try
@@ -522,7 +522,7 @@ namespace DravaVex.Forms
 						_resultsControl.CloseType = card == null || card.IsRemoved ? CloseType.Fail : CloseType.Success;
 					};
 				}
-			})));
+			}));
 		}
 
 		/// <summary>
