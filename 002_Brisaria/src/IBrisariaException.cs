@@ -7,7 +7,7 @@ namespace Brisaria;
 /// </summary>
 public interface IBrisariaException {
   /// <summary>
-  /// Error code related to this exception if defined, ⁠-1 indicating general (unspecified) error
+  /// Error code related to this exception if defined, -1 indicating general (unspecified) error
   /// </summary>
   public Int32 Code { get; }
 }

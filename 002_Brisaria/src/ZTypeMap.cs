@@ -163,7 +163,7 @@ namespace Brisaria
 				WarmedUpTypes.Clear();
 		}
 
-		// Assumes lock was taken and ZClientLib types have already been initialized.
+		// Assumes lock was taken and the library's types have already been initialized.
 		private static ZTypeReg Get(HZType hType)
 		{
 			// For an unknown native type, this recurses through native base types until one is

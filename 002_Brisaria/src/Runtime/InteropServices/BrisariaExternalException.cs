@@ -33,7 +33,7 @@ public abstract class BrisariaExternalException : ExternalException, IBrisariaEx
   public override string StackTrace { get { return _callStack + base.StackTrace; } }
 
   /// <summary>
-  /// Error code related to this exception if defined, ⁠-1 indicating general (unspecified) error
+  /// Error code related to this exception if defined, -1 indicating general (unspecified) error
   /// </summary>
   public int Code { get; }
 }
